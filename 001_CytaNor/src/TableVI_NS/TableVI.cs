@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+
+//About Table VI - Allows the Credit Card Server (CCS) to apply special business rules 
+//                 to a given transaction, provide the merchant processor with information 
+//                 about the transaction, or both.
+
+namespace TableVI_NS
+{
+    /// <summary>
+    /// Holds up to ten characters of CR and RS fields, each followed by a file separator.
+    /// </summary>
+    class TableVI
+    {
+        char[] caTableVI;
+    int nTable;
+
+        public TableVI()
+        {
+            caTableVI = new char[9+1];
+            for(int nIndex=0; nIndex<10; nIndex++)
+            {
+                caTableVI[nIndex] = '\0';
+            }
+            nTable = 0;
+        }
+
+    public void SetTableVI(string sTableVI)
+    {
+        // An empty string resets the table to all nulls with zero length.
+        if (sTableVI.Length == 0)
+        {
+            nTable = 0;
+            for (int nIndex = 0; nIndex < caTableVI.Length; nIndex++)
+            {
+                caTableVI[nIndex] = '\0';
+            }
+        }
+        else
+        {
+            char[] cSeparators = new char[] { (char)28 }; // 28 is the ASCII value for the file separator.
+            string[] sArray = sTableVI.Split(cSeparators); // Break into separate substrings.
+
+            string vi = "";
+            foreach (string s in sArray) // Go through substrings checking for cues table fields (CR or RS)
+            {
+                // Scanning stops at the first field shorter than two characters, so later fields
+                // are dropped.
+                if (s.Length < 2) break;
+
+                switch (s.Substring(0, 2))
+                {
+                    case "CR": //  This field contains a cardholder name.
+                        vi += s;
+                        vi += (char)28;
+                        break;
+                    case "RS": // If RS - Request/Response. Add it to the string containing the data 
+                               // sent in a Table VI request to the EPS Host CCS, then add FS.  
+                        vi += s;
+                        vi += (char)28;
+                        break;
+                    default:
+                        break;
+                }
+            }
+            nTable = vi.Length; // Update the length of the table.
+            // More than ten kept characters overrun the buffer and throw.
+            for (int nIndex = 0; nIndex < nTable; nIndex++)
+            {
+                caTableVI[nIndex] = vi[nIndex];
+            }
+        }
+    }
+
+        public string GetTableVI(bool bCapture, out int length)
+        {
+            // Copy the table up to the first null character.
+            string sReturn = new string(caTableVI);
+            string sTemp = "";
+
+             // Copying stops at the first null, so a table filled to ten characters is taken
+             // whole.
+             for(int nIndex = 0; nIndex < 10; nIndex++)
+             {
+                 if (sReturn[nIndex] == '\0')
+                 {
+                    break;
+                 }
+                 sTemp += sReturn[nIndex];
+             }
+
+            // On capture, make sure that the RS section is removed. 
+            if(bCapture)
+            {
+                // Everything from the first "RS" onward is cut, including any CR field that
+                // follows it.
+                int ind = sTemp.IndexOf("RS");
+                if(ind >= 0)
+                    sTemp = sTemp.Substring(0, ind);
+            }
+
+            // Counts the two-character "VI" prefix, so an empty table reports 2.
+            length = sTemp.Length + 2;
+
+            return ("VI"+sTemp);
+        }
+
+        public void Print(TextWriter tWriter)
+        {
+            tWriter.WriteLine("Table VI");
+            string tempString = new string(caTableVI);
+        tWriter.WriteLine(tempString);
+        tWriter.WriteLine();
+    }
+    };
+}
