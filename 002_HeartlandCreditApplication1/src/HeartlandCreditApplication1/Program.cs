@@ -4,6 +4,7 @@ using System.Linq;
 using Hps.Exchange.PosGateway.Client;
 using TerminalRecord;
 using RegRead;
+using log_NS;
 
 namespace HeartlandCreditApplication1
 {
