@@ -97,6 +97,18 @@ namespace Tests
             return Exists("out") ? new CTerminalRec(File.ReadAllBytes(PathOf("out"))) : null;
         }
 
+        /// <summary>
+        /// Drops a request into "in" for a program that keeps running, and waits for its reply in
+        /// "out".
+        /// </summary>
+        public CTerminalRec Exchange(CTerminalRec req)
+        {
+            File.Delete(PathOf("out"));
+            Write("in.tmp", req);
+            File.Move(PathOf("in.tmp"), PathOf("in"));
+            return new CTerminalRec(Await("out"));
+        }
+
         /// <summary>Waits up to a minute for a file that a running program writes.</summary>
         public byte[] Await(string name)
         {

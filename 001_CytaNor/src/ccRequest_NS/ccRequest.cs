@@ -854,6 +854,8 @@ namespace ccRequest_NS
 			}
 
 
+			// The capture sends back the Table 14 that the authorization's reply gave.
+			iso.t14.SetTable14( tr.Req_GetTable14().Substring(2) );
 			sType = iso.GetCCType( tr.Req_GetAccountNumber() );
 			iso.sCCtype = sType;
 			if( sType == "VI" )
