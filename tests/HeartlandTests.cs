@@ -56,8 +56,8 @@ namespace Tests
         public void AuthEditAddToBatchAndOpenAuths()
         {
             CTerminalRec auth = Approved(Request('C', "20.00"));
-            Approved(Request(' ', "5.00", Track2));
-            Assert.Contains("$ Auth", Report("-a", "BatchOpenAuth.txt"));
+            CTerminalRec swiped = Approved(Request(' ', "5.00", Track2));
+            Assert.Contains("TxnID " + swiped.Req_GetTxID(), Report("-a", "BatchOpenAuth.txt"));
             Approved(Refer(Request('A', "24.00"), auth));
             Approved(Refer(Request('F', "24.00"), auth));
             string batch = Report("-d", "BatchDetail.txt");
