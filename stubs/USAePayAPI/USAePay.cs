@@ -188,8 +188,8 @@ namespace USAePayAPI
         // Batch "0" is the open batch.
         BatchStatus Batch(string batchId, bool close)
         {
-            if (SourceKey != AccountSourceKey || (Pin ?? "") != AccountPin)
-                throw new Exception("Specified source key not found");
+            if (!Credentials())
+                throw new Exception(ErrorMesg);
             List<Entry> list = Load();
             string open = OpenBatch(list);
             if (batchId != "0" && batchId != open)
