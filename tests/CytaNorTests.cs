@@ -91,6 +91,7 @@ namespace Tests
             Assert.Matches("^[0-9]{6}$", AuthNumber(keyed));
             Assert.StartsWith("14E", keyed.Req_GetTable14());
             Assert.Contains("48: 9992103", cytanor.Text(@"C:\POS\DrameMex.log"));
+            Assert.Contains("Response: 0110", cytanor.Text(@"C:\POS\DrameMex.log"));
             CTerminalRec badCvv = Request('S', "12.50");
             badCvv.Put(CTerminalRec.oCVV, CTerminalRec.wCVV, "12X");
             Assert.Equal("CVV2 Declined", Message(Send(badCvv)));

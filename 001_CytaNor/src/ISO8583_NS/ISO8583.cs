@@ -128,7 +128,7 @@ namespace ISO8583_NS
         TableMC_NS.TableMC tMC;
 
         private HLog log = new HLog() { nameLog = "DrameMex" };
-        private bool bLogging;
+        private static bool bLogging;   // static: SetLogging applies to every message, as HLog.setLog does
 
         public ISO8583()
         {
