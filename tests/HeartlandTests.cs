@@ -88,6 +88,7 @@ namespace Tests
             string summary = Report("-s", "BatchSummary.txt");
             Assert.Contains("# Total     2", summary);
             Assert.Contains("# Return     1", summary);
+            Assert.StartsWith("Gateway Error:  13", Message(heartland.Send(Request('R', "-5.00"))));
             Assert.StartsWith("Gateway Error:  3  Invalid original transaction", Message(heartland.Send(Refer(Request('V', ""), sale))));
         }
 
@@ -115,7 +116,9 @@ namespace Tests
             Assert.StartsWith("Gateway Error:  5", Message(heartland.Send(new CTerminalRec(), "-s")));
             Approved(Request('S', "1.00"));
             Assert.Contains("Batch ID 2", Report("-s", "BatchSummary.txt"));
-            Assert.Contains("Batch Count 2", Report("-h", "BatchHistory.txt"));
+            string history = Report("-h", "BatchHistory.txt");
+            Assert.Contains("Batch Count 2", history);
+            Assert.Contains("BatchStatus Open BatchTxnAmt 1.00 BatchTxnCnt 1", history);
             Report("-b", "BatchClose.txt");
         }
 

@@ -47,6 +47,11 @@ namespace Tests
             capture.Req_PutAcqRefData(RefNum(auth));
             Assert.Equal(AuthNumber(auth), AuthNumber(Approved(capture)));
             Assert.Equal("ER", Code(usaepay.Send(capture)));
+            CTerminalRec blank = Request('F', "");
+            blank.Req_PutAcqRefData(RefNum(Approved(Request(' ', "20.00"))));
+            Approved(blank);
+            usaepay.Run("-s");
+            Assert.Contains("53.00", usaepay.Text(@"C:\POS\USAePayBatchStatus.log"));
         }
 
         [Fact]

@@ -200,6 +200,11 @@ namespace Hps.Exchange.PosGateway.Client
                     BatchDetail[] batches = j.Batches.Where(x => x.OpenUtcDT.ToUniversalTime() <= end
                         && (x.BatchStatus == "Open" || x.CloseUtcDT.ToUniversalTime() >= start)).ToArray();
                     head.BatchCnt = batches.Length;
+                    foreach (BatchDetail ob in batches.Where(x => x.BatchStatus == "Open"))   // the open batch as it stands
+                    {
+                        ob.BatchTxnCnt = Batch(j, ob).Count;
+                        ob.BatchTxnAmt = Batch(j, ob).Sum(Net);
+                    }
                     Answer(rsp, ItemChoiceTypePosResponseVer10Transaction.ReportBatchHistoryRsp, new PosReportBatchHistoryRspType { Header = head, Details = batches });
                     return 0;
 
@@ -250,7 +255,8 @@ namespace Hps.Exchange.PosGateway.Client
 
         /// <summary>
         /// A new card transaction. A card the gateway can't read gives its error code; the issuer
-        /// checks (expiry, amount, PIN block) answer in the status of the types that carry one.
+        /// checks (expiry, amount, PIN block) answer in the status of the types that carry one; the
+        /// other types refuse an amount of 0 or below with the gateway's code 13.
         /// </summary>
         int Charge(GatewayJournal j, PosResponseVer10 rsp, TxnDetail act, AmountBlock block, object card, string pinBlock,
             decimal gratuity, decimal cashback, CardHolderDataType holder, bool batch, ItemChoiceTypePosResponseVer10Transaction kind, string offlineCode = null)
@@ -269,6 +275,8 @@ namespace Hps.Exchange.PosGateway.Client
             pan = pan.Trim();
             bool status = kind == ItemChoiceTypePosResponseVer10Transaction.CreditSaleRsp || kind == ItemChoiceTypePosResponseVer10Transaction.CreditAuthRsp
                 || kind == ItemChoiceTypePosResponseVer10Transaction.DebitSaleRsp || kind == ItemChoiceTypePosResponseVer10Transaction.DebitReturnRsp;
+            if (!status && block.Amt <= 0)
+                return 13;
             bool debit = pinBlock != null;
             TxnDetail d = act;
             d.CardType = pan[0] == '4' ? "Visa" : pan[0] == '5' ? "MC" : pan.StartsWith("34") || pan.StartsWith("37") ? "Amex" : pan[0] == '6' ? "Disc" : "Other";

@@ -172,7 +172,7 @@ namespace USAePayAPI
             decimal a;
             bool given = decimal.TryParse(amount, NumberStyles.Number, CultureInfo.CurrentCulture, out a);
             Follow(refNum, e => e.Kind == "AUTH" && e.State == "authorized",
-                e => { e.State = "captured"; e.Amount = given ? a : Amount; });
+                e => { e.State = "captured"; if (given) e.Amount = a; });   // no amount: the one authorized
         }
 
         public void Void(string refNum)
