@@ -135,12 +135,10 @@ namespace Hps.Exchange.PosGateway.Client
                     BatchDetail b = j.Batches.LastOrDefault(x => x.BatchStatus == "Open");
                     if (b == null)
                         return 5;
-                    List<TxnDetail> inBatch = Batch(j, b);
+                    List<TxnDetail> inBatch = Tally(j, b);
                     b.BatchStatus = "Closed";
                     b.CloseTxnId = act.GatewayTxnId;
                     b.CloseUtcDT = DateTime.UtcNow;
-                    b.BatchTxnCnt = inBatch.Count;
-                    b.BatchTxnAmt = inBatch.Sum(Net);
                     inBatch.ForEach(x => x.TxnStatus = "C");
                     Answer(rsp, ItemChoiceTypePosResponseVer10Transaction.BatchCloseRsp,
                         new PosBatchCloseRspType { BatchId = b.BatchId, TxnCnt = b.BatchTxnCnt, TotalAmt = b.BatchTxnAmt });
@@ -201,10 +199,7 @@ namespace Hps.Exchange.PosGateway.Client
                         && (x.BatchStatus == "Open" || x.CloseUtcDT.ToUniversalTime() >= start)).ToArray();
                     head.BatchCnt = batches.Length;
                     foreach (BatchDetail ob in batches.Where(x => x.BatchStatus == "Open"))   // the open batch as it stands
-                    {
-                        ob.BatchTxnCnt = Batch(j, ob).Count;
-                        ob.BatchTxnAmt = Batch(j, ob).Sum(Net);
-                    }
+                        Tally(j, ob);
                     Answer(rsp, ItemChoiceTypePosResponseVer10Transaction.ReportBatchHistoryRsp, new PosReportBatchHistoryRspType { Header = head, Details = batches });
                     return 0;
 
@@ -236,6 +231,15 @@ namespace Hps.Exchange.PosGateway.Client
         static List<TxnDetail> Batch(GatewayJournal j, BatchDetail b)
         {
             return j.Txns.Where(x => x.BatchId == b.BatchId && x.TxnStatus == "B").ToList();
+        }
+
+        /// <summary>Sets the batch's transaction count and net amount; returns its transactions.</summary>
+        static List<TxnDetail> Tally(GatewayJournal j, BatchDetail b)
+        {
+            List<TxnDetail> inBatch = Batch(j, b);
+            b.BatchTxnCnt = inBatch.Count;
+            b.BatchTxnAmt = inBatch.Sum(Net);
+            return inBatch;
         }
 
         static BatchDetail OpenBatch(GatewayJournal j, TxnDetail act)
