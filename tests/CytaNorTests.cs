@@ -111,6 +111,9 @@ namespace Tests
             Assert.Equal(auth.Req_GetAcqRefData(), capture.Req_GetAcqRefData());
             Assert.Equal("Invalid Transaction", Message(Send(Refer(Request('F', "24.00"), auth))));
             Approved(Refer(Request('V', "24.00"), capture));
+            CTerminalRec named = Refer(Request('F', "20.00"), Approved(Request('C', "20.00")));
+            named.Rsp_PutTableVI("CRJO MORSE");
+            Approved(named);
             Approved(Request('\0', "5.00", Track2));
         }
 

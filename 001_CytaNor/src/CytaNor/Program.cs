@@ -142,10 +142,6 @@ namespace CytaNor
                             break;
                         }
                         Thread.Sleep(1000);
-                        // This marks the request as a resend even though nothing was sent yet. The
-                        // first pass of the loop will then send the saved void type instead of the
-                        // requested type, which starts as 'Z'.
-                        bResend = true;
                     }
                 }
 
@@ -156,7 +152,6 @@ namespace CytaNor
                     toRegister.PutTerminalNumber(regiTerminalRec.GetTerminalNumber());
                     toRegister.PutMessageType(13);
                     toRegister.PutMessageStatus(2);
-                    response.PostResults(toRegister);
                     Rsp_PutTerminalRecord(toRegister.GetTerminalRecord());
                 }
                 else
@@ -249,7 +244,7 @@ namespace CytaNor
                                 case 'b':       // Void EBT Sale
                                         request.FormatEBTVoid(regiTerminalRec, regRead, bResend);
                                         request.sVoidType = "1";
-                                        saveReqType = 'z';
+                                        saveReqType = 'y';
                                         break;
                                 case 't':       // EBT Return
                                         request.FormatEBTReturn(regiTerminalRec, regRead);
@@ -280,6 +275,7 @@ namespace CytaNor
                             log.Append(string.Format("ProcessTransaction {0}", tranErrorNumber));
                             sTranErrorText = "";
                             bRetry = false;
+                            bResend = false;
                             ErrorCode(tranErrorNumber, ref sTranErrorText, ref bRetry);
 
                             if (tranErrorNumber == 0)     // All is well

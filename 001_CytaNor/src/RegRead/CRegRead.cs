@@ -47,11 +47,13 @@ namespace RegRead {
 			{
 				rk1 = rk.CreateSubKey("Sierra National Corporation");
 			}
+			rk.Close();
 			rk = rk1;
 			if ((rk1 = rk.OpenSubKey("Credit Authorization", true)) == null)
 			{
 				rk1 = rk.CreateSubKey("Credit Authorization");
 			}
+			rk.Close();
 			rk = rk1;
 			// The last key is opened read-only. If it is missing, it is created with read-write
 			// access on its subtree.
@@ -59,6 +61,7 @@ namespace RegRead {
 			{
 				rk1 = rk.CreateSubKey("First Data", RegistryKeyPermissionCheck.ReadWriteSubTree);
 			}
+			rk.Close();
 			rk = rk1;
 
 			// GetValue returns the given default when a value is absent, so a missing value never
@@ -105,23 +108,31 @@ namespace RegRead {
 			{
 				rk1 = rk.CreateSubKey("Sierra National Corporation");
 			}
+			rk.Close();
 			rk = rk1;
 			if ((rk1 = rk.OpenSubKey("Credit Authorization", true)) == null)
 			{
 				rk1 = rk.CreateSubKey("Credit Authorization");
 			}
+			rk.Close();
 			rk = rk1;
 			if ((rk1 = rk.OpenSubKey("First Data", true)) == null)
 			{
 				rk1 = rk.CreateSubKey("First Data", RegistryKeyPermissionCheck.ReadWriteSubTree);
 			}
+			rk.Close();
 			rk = rk1;
 
-			rk.SetValue("Merchant DID", sDid, RegistryValueKind.String);
-			rk.SetValue("PrimarySDCURL", sPrimarySDCURL, RegistryValueKind.String);
-			rk.SetValue("SecondarySDCURL", sSecondarySDCURL, RegistryValueKind.String);
-
-			rk.Close();
+			try
+			{
+				rk.SetValue("Merchant DID", sDid, RegistryValueKind.String);
+				rk.SetValue("PrimarySDCURL", sPrimarySDCURL, RegistryValueKind.String);
+				rk.SetValue("SecondarySDCURL", sSecondarySDCURL, RegistryValueKind.String);
+			}
+			finally
+			{
+				rk.Close();
+			}
 
             return;
         }

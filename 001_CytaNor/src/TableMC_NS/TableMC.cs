@@ -3,7 +3,7 @@ namespace TableMC_NS
 	using System;
 	using System.IO;
 	/// <summary>
-	/// Keeps MC table data in a fixed char buffer.
+	/// Keeps MC table data in a char buffer of 50, or of a longer table's length.
 	/// </summary>
 	internal class TableMC
 	{
@@ -32,6 +32,7 @@ namespace TableMC_NS
 			string sAuth = "";
 			foreach(string sField in sSplit)
 			{
+				if (sField.Length < 2) continue;
 				switch(sField.Substring(0, 2))
 				{
 					case "CR":
@@ -43,6 +44,7 @@ namespace TableMC_NS
 			}
 
 			nTable = sAuth.Length;
+			if (nTable > caTableMC.Length) caTableMC = new char[nTable];
 			for (int i = 0; i < nTable; i++)
 			{
 				caTableMC[i] = sAuth[i];
@@ -61,6 +63,7 @@ namespace TableMC_NS
 		
 		public void SetTableMC(string sTableMC)
 		{
+			if (sTableMC.Length > caTableMC.Length) caTableMC = new char[sTableMC.Length];
 			for (int i = 0; i < sTableMC.Length; i++)
 			{
 				caTableMC[i] = sTableMC[i];

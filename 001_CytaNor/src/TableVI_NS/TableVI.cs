@@ -8,7 +8,8 @@ using System.IO;
 namespace TableVI_NS
 {
     /// <summary>
-    /// Holds up to ten characters of CR and RS fields, each followed by a file separator.
+    /// Holds the CR and RS fields, each followed by a file separator; ten characters unless a
+    /// longer table is set.
     /// </summary>
     class TableVI
     {
@@ -44,9 +45,9 @@ namespace TableVI_NS
             string vi = "";
             foreach (string s in sArray) // Go through substrings checking for cues table fields (CR or RS)
             {
-                // Scanning stops at the first field shorter than two characters, so later fields
-                // are dropped.
-                if (s.Length < 2) break;
+                // Fields shorter than two characters, such as an empty one between two
+                // separators, are skipped.
+                if (s.Length < 2) continue;
 
                 switch (s.Substring(0, 2))
                 {
@@ -64,7 +65,8 @@ namespace TableVI_NS
                 }
             }
             nTable = vi.Length; // Update the length of the table.
-            // More than ten kept characters overrun the buffer and throw.
+            // A table longer than the buffer gets a buffer of its own length.
+            if (nTable > caTableVI.Length) caTableVI = new char[nTable];
             for (int nIndex = 0; nIndex < nTable; nIndex++)
             {
                 caTableVI[nIndex] = vi[nIndex];
@@ -78,9 +80,8 @@ namespace TableVI_NS
             string sReturn = new string(caTableVI);
             string sTemp = "";
 
-             // Copying stops at the first null, so a table filled to ten characters is taken
-             // whole.
-             for(int nIndex = 0; nIndex < 10; nIndex++)
+             // Copying stops at the first null, so a table that fills the buffer is taken whole.
+             for(int nIndex = 0; nIndex < sReturn.Length; nIndex++)
              {
                  if (sReturn[nIndex] == '\0')
                  {
@@ -92,11 +93,13 @@ namespace TableVI_NS
             // On capture, make sure that the RS section is removed. 
             if(bCapture)
             {
-                // Everything from the first "RS" onward is cut, including any CR field that
-                // follows it.
-                int ind = sTemp.IndexOf("RS");
-                if(ind >= 0)
-                    sTemp = sTemp.Substring(0, ind);
+                // Only a field that starts with "RS" is cut, with its separator; an "RS" inside a
+                // cardholder name stays, and so does a CR field that follows.
+                string sKept = "";
+                foreach (string s in sTemp.Split((char)28))
+                    if (s.Length > 0 && !s.StartsWith("RS"))
+                        sKept += s + (char)28;
+                sTemp = sKept;
             }
 
             // Counts the two-character "VI" prefix, so an empty table reports 2.

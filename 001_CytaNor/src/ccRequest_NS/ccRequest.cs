@@ -919,9 +919,7 @@ namespace ccRequest_NS
 			iso.FormatRecord();
 			iso.DumpRecord( 128 );
 			iso.LogTransactions( "Request:Capture" );
-			// This is the only Format method that returns false. Every other one returns true, so
-			// callers that test the result will treat a capture differently from the rest.
-			return false;
+			return true;
 		}
 
 

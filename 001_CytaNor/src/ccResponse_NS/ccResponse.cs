@@ -403,9 +403,7 @@ namespace ccResponse_NS
         }
 
         /// <summary>
-        /// Reads at most 256 bytes into the buffer that already exists, so iso.uRecord must already
-        /// be allocated and at least 256 bytes long. The number of bytes read is not checked, so a
-        /// short file leaves the old bytes after the end of the data.
+        /// Reads the saved reply file back into iso.uRecord, whatever its length.
         /// </summary>
         public void RestoreResponse()
         {
@@ -413,7 +411,7 @@ namespace ccResponse_NS
             {
                 try
                 {
-                    tBinReader.Read(iso.uRecord, 0, 256);
+                    iso.uRecord = tBinReader.ReadBytes((int)tBinReader.BaseStream.Length);
                 }
                 catch (IOException e)
                 {
