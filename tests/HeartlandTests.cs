@@ -131,6 +131,7 @@ namespace Tests
             CTerminalRec expired = Request('C', "1.00");
             expired.Put(CTerminalRec.oExpirationDate, CTerminalRec.wExpirationDate, "0120");
             Assert.Equal("EXPIRED CARD", Message(heartland.Send(expired)));
+            Assert.Equal("ER", Code(heartland.Send(Request('x', "1.00"))));
             heartland.Setting("qualefen/credit authorization/heartland", "Password", "wrong");
             Assert.Equal("Gateway Error:  -12  Invalid user password", Message(heartland.Send(Request('S', "1.00"))));
             heartland.Setting("qualefen/credit authorization/heartland", "URL", "not a url");

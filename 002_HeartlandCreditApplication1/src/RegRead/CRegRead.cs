@@ -58,6 +58,7 @@ namespace RegRead
             sPassword = regKey.GetValue("Password", "").ToString();
 
             regKey.Close();
+            CAkey.Close(); companyKey.Close(); swkey.Close();
         }
 
         public string GetUrl()

@@ -2,7 +2,7 @@ namespace SBaseRec
 {
    public class CSBaseRec
     {
-       private static byte[] sbrec;
+       private byte[] sbrec;
        private string s;
 
        public CSBaseRec(byte[] sb)
@@ -57,7 +57,7 @@ namespace SBaseRec
         public string GetAlpha12(int n)
         {
             int a;
-            int max = 19;
+            int max = 18;
             if (n > max || n < 0)
                 return "";
             s = "";
