@@ -14,6 +14,8 @@ namespace Tests
     {
         public readonly string Folder;
         readonly string exe;
+        /// <summary>The request file that Send writes and names first.</summary>
+        public string Input = "in";
 
         public Bridge(string exeName)
         {
@@ -88,9 +90,9 @@ namespace Tests
         public CTerminalRec Send(CTerminalRec req, params string[] more)
         {
             File.Delete(PathOf("out"));
-            Write("in", req);
+            Write(Input, req);
             string[] args = new string[more.Length + 2];
-            args[0] = "in";
+            args[0] = Input;
             args[1] = "out";
             more.CopyTo(args, 2);
             Run(args);

@@ -49,6 +49,7 @@ namespace Tests
             Assert.Matches("^[0-9]{6}$", AuthNumber(keyed));
             Assert.Equal(Image(keyed), keyed.Req_GetTxIDc().Trim());
             Assert.Equal("P100", keyed.Req_PPI_Order_Number());
+            paymover.Input = "pos-in";
             Approved(Req('C', "5.00", "P101", Track2));
         }
 

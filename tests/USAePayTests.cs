@@ -27,6 +27,7 @@ namespace Tests
             Assert.Equal("Approved", Message(keyed));
             Assert.Matches("^[0-9]{6}$", AuthNumber(keyed));
             Assert.NotEqual("", RefNum(keyed));
+            usaepay.Input = "pos-in";
             CTerminalRec swiped = Approved(Request('C', "8.00", Track2));
             Assert.NotEqual(RefNum(keyed), RefNum(swiped));
         }

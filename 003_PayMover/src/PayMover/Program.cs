@@ -56,7 +56,7 @@ namespace PayMover
             acct_token = RegistryReader.GetAccountToken();
 
             //using input output files
-            if (args.Length >= 2 && !args[0].Contains("-"))
+            if (args.Length >= 2 && !args[0].StartsWith("-"))
             {
                 sInputFile = args[0];
                 sOutputFile = args[1];
@@ -712,9 +712,9 @@ namespace PayMover
         }
 
         /// <summary>
-        /// Returns null only when the file does not exist, and the caller then exits without a
-        /// response. An access-denied open or an empty file returns the 256 zero bytes, so
-        /// processing continues.
+        /// Returns null when the file does not exist or access to it is denied, and the caller then
+        /// exits without a response. An empty file returns the 256 zero bytes, so processing
+        /// continues.
         /// </summary>
         public static byte[] Req_GetTerminalRecord () 
 		{
@@ -730,12 +730,12 @@ namespace PayMover
 				FileStream infile;
 				try
 				{
-					infile = File.Open(lp_file_name,FileMode.Open);
+					infile = File.Open(lp_file_name,FileMode.Open,FileAccess.Read);
 				}
 				catch(UnauthorizedAccessException ue)
 				{
 					log.Append("File Exception: " + ue);
-					return (bf1);
+					return null;
 				}
 				
 				BinaryReader rs = new BinaryReader(infile);

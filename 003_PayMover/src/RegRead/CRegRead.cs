@@ -55,6 +55,7 @@ namespace RegRead
 			sAccountName = key.GetValue("AccountName","").ToString();
 			sAccountToken = key.GetValue("AccountToken","").ToString();
 			key.Close();
+			posKeys.Close(); sierra.Close(); sftKey.Close();
 		
 		}
 

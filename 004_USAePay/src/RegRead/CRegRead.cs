@@ -61,8 +61,8 @@ namespace RegRead
                 bLog = false;
             
 
-            // Only the innermost key is closed here.
             regKey.Close();
+            CAkey.Close(); companyKey.Close(); swkey.Close();
 
         }
 
