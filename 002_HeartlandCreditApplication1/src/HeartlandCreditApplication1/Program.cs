@@ -117,8 +117,8 @@ namespace HeartlandCreditApplication1
             }
             else
             {
-                // Null comes back when the input file does not exist or can't be opened. An empty
-                // file yields a zero-filled record instead.
+                // Null comes back only when the input file does not exist. An empty file yields a
+                // zero-filled record instead.
                 if ((TerminalRecordReq = Req_GetTerminalRecord()) == null)
                 {
                     log.Append("No terminal hrequest.dat record found");
@@ -143,15 +143,12 @@ namespace HeartlandCreditApplication1
             }
             try
             {
-                // A malformed URL is logged and answered with the "Communication Error" reply; no
-                // request is sent.
+                // A malformed URL is only logged, and the run still goes on to send the request.
                 client.Url = sURL;
             }
             catch (System.UriFormatException)
             {
                 log.Append("UriFormatException");
-                ProcessResponse(null, null);
-                return;
             }           
             PosResponse response = new PosResponse();
             log.Append("Start GetReq()");
@@ -171,7 +168,7 @@ namespace HeartlandCreditApplication1
         }
         /// <summary>
         /// Returns up to the first 256 bytes of the input file, or null when the file does not
-        /// exist or access to it is denied. A file shorter than 256 bytes yields a shorter array.
+        /// exist. A file shorter than 256 bytes yields a shorter array.
         /// </summary>
         public static  byte[] Req_GetTerminalRecord()
         {
@@ -183,12 +180,13 @@ namespace HeartlandCreditApplication1
                 FileStream f;
                 try
                 {
-                    f = File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    f = File.Open(filename, FileMode.Open);
                 }
                 catch (UnauthorizedAccessException e)
                 {
                     Console.WriteLine("File Exception: {0}", e);
-                    return null;
+                    Console.ReadKey();
+                    return result;
                 }
 
                 BinaryReader r = new BinaryReader(f);

@@ -712,9 +712,9 @@ namespace PayMover
         }
 
         /// <summary>
-        /// Returns null when the file does not exist or access to it is denied, and the caller then
-        /// exits without a response. An empty file returns the 256 zero bytes, so processing
-        /// continues.
+        /// Returns null only when the file does not exist, and the caller then exits without a
+        /// response. An access-denied open or an empty file returns the 256 zero bytes, so
+        /// processing continues.
         /// </summary>
         public static byte[] Req_GetTerminalRecord () 
 		{
@@ -730,12 +730,12 @@ namespace PayMover
 				FileStream infile;
 				try
 				{
-					infile = File.Open(lp_file_name,FileMode.Open,FileAccess.Read);
+					infile = File.Open(lp_file_name,FileMode.Open);
 				}
 				catch(UnauthorizedAccessException ue)
 				{
 					log.Append("File Exception: " + ue);
-					return null;
+					return (bf1);
 				}
 				
 				BinaryReader rs = new BinaryReader(infile);

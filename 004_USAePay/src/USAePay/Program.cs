@@ -647,8 +647,8 @@ namespace USAePay
         // TerminalRecord routines
         public static byte[] Req_GetTerminalRecord()
         {
-            // Returns null when the file does not exist, is refused for access reasons or a read
-            // yields no bytes. An empty file yields the zero-filled 256-byte buffer instead. A
+            // Returns null when the file does not exist or a read yields no bytes. An empty file,
+            // or one refused for access reasons, yields the zero-filled 256-byte buffer instead. A
             // file shorter than 256 bytes gives a shorter array, and bytes past 256 are ignored.
             string inputFile = sInputFile;
             byte[] rec = new byte[256];
@@ -659,12 +659,12 @@ namespace USAePay
                 FileStream f;
                 try
                 {
-                    f = File.Open(inputFile, FileMode.Open, FileAccess.Read);
+                    f = File.Open(inputFile, FileMode.Open);
                 }
                 catch (UnauthorizedAccessException e)
                 {
                     log.Append("File Exception: " + e);
-                    return null;
+                    return rec;
                 }
                 BinaryReader stream = new BinaryReader(f);
                 try
