@@ -393,11 +393,11 @@ namespace ISO8583_NS
                 string s = sFields[nField];
                 if (s == null)
                     continue;
-                if (nField == 2 || nField == 35)
+                if (nField == (int)FieldNumber.fPrimaryAccountNumber || nField == (int)FieldNumber.fTrack2Data)
                     s = s.Length > 4 ? new string('*', s.Length - 4) + s.Substring(s.Length - 4) : s;
-                if (nField == 52)
+                if (nField == (int)FieldNumber.fEncryptedPINData)
                     s = new string('*', s.Length);
-                sb.AppendFormat("\n  {0,3}: {1}", nField, nField == 63 ? StringConvert.BytesToHex(StringConvert.Latin1(s), 0, s.Length) : s);
+                sb.AppendFormat("\n  {0,3}: {1}", nField, nField == (int)FieldNumber.fPrivateTables ? StringConvert.BytesToHex(StringConvert.Latin1(s), 0, s.Length) : s);
             }
             log.Append(sb.ToString());
         }

@@ -1,4 +1,5 @@
 using System;
+using ISO8583_NS;
 
 namespace ccRequest_NS
 {
@@ -124,7 +125,6 @@ namespace ccRequest_NS
 			}
 
 			// Voice auth and capture are the only requests that set bCapture to true.
-			iso.bCapture = true;
 			iso.bCapture = true;
 			iso.FormatRecord();
 			iso.DumpRecord( 128 );
@@ -277,9 +277,9 @@ namespace ccRequest_NS
 			// original exception is dropped.
 			try
 			{
-				iso.AddField( 12, tr.Req_GetTransactionTime() );
+				iso.AddField( (int)FieldNumber.fLocalTime, tr.Req_GetTransactionTime() );
 				// Only the first four characters of the transaction date are sent in field 13.
-				iso.AddField( 13, tr.Req_GetTransactionDate().Substring(0, 4) );
+				iso.AddField( (int)FieldNumber.fLocalDate, tr.Req_GetTransactionDate().Substring(0, 4) );
 			}
 			catch(Exception)
 			{
@@ -379,8 +379,8 @@ namespace ccRequest_NS
 			// from-account. For example, 'F' with no cash back gives "00" + "98" + "00", which is
 			// "009800".
 			iso.AddField( iso.Processing_Code, sTransType + sToAcct + sFromAcct );
-			iso.AddField( 12, tr.Req_GetTransactionTime() );
-			iso.AddField( 13, tr.Req_GetTransactionDate().Substring(0, 4) );
+			iso.AddField( (int)FieldNumber.fLocalTime, tr.Req_GetTransactionTime() );
+			iso.AddField( (int)FieldNumber.fLocalDate, tr.Req_GetTransactionDate().Substring(0, 4) );
 			iso.AddField( iso.Merchant_ID, regread.GetMid() );
 			iso.AddField( iso.Terminal_ID, regread.GetTid() );
 			iso.AddField( iso.Merchant_Category_Code, regread.GetMerchantMCC() );
@@ -547,8 +547,8 @@ namespace ccRequest_NS
 			iso.AddField( iso.Merchant_ID, regread.GetMid() );
 			iso.AddField( iso.Terminal_ID, regread.GetTid() );
 			iso.AddField( iso.Merchant_ZIP_Postal_Code, regread.GetMerchantZip() );
-			iso.AddField( 12, tr.Req_GetTransactionTime() );
-			iso.AddField( 13, tr.Req_GetTransactionDate().Substring(0, 4) );
+			iso.AddField( (int)FieldNumber.fLocalTime, tr.Req_GetTransactionTime() );
+			iso.AddField( (int)FieldNumber.fLocalDate, tr.Req_GetTransactionDate().Substring(0, 4) );
 			iso.AddField( iso.Merchant_Category_Code, regread.GetMerchantMCC() );
 			iso.AddField( iso.Network_International_ID_NII, "001" );
 			iso.AddField( iso.POS_Condition_Code, "00" );
@@ -808,7 +808,7 @@ namespace ccRequest_NS
 				// 24 spaces.
 				s = s.PadRight(29, ' ');
 				s = "99" + s;
-				iso.AddField( 48, s );
+				iso.AddField( (int)FieldNumber.fAdditionalData, s );
 			}
 			return s;
 		}
@@ -933,8 +933,8 @@ namespace ccRequest_NS
 			string sMoneyBack = tr.Req_GetMoneyBack().Replace(".","").Trim().PadLeft(12,'0');
 			iso.SetMessageTypeID( "0200" );
 			iso.AddField( iso.Processing_Code, "209000" );
-			iso.AddField( 12, tr.Req_GetTransactionTime() );
-			iso.AddField( 13, tr.Req_GetTransactionDate().Substring(0, 4) );
+			iso.AddField( (int)FieldNumber.fLocalTime, tr.Req_GetTransactionTime() );
+			iso.AddField( (int)FieldNumber.fLocalDate, tr.Req_GetTransactionDate().Substring(0, 4) );
 			iso.AddField( iso.Merchant_ID, regread.GetMid() );
 			iso.AddField( iso.Terminal_ID, regread.GetTid() );
 			iso.AddField( iso.Merchant_Category_Code, regread.GetMerchantMCC() );
@@ -973,8 +973,8 @@ namespace ccRequest_NS
 			iso.AddField( iso.Processing_Code, "009000" );
 			iso.AddField( iso.Merchant_ID, regread.GetMid() );
 			iso.AddField( iso.Terminal_ID, regread.GetTid() );
-			iso.AddField( 12, tr.Req_GetTransactionTime() );
-			iso.AddField( 13, tr.Req_GetTransactionDate().Substring(0, 4) );
+			iso.AddField( (int)FieldNumber.fLocalTime, tr.Req_GetTransactionTime() );
+			iso.AddField( (int)FieldNumber.fLocalDate, tr.Req_GetTransactionDate().Substring(0, 4) );
 			iso.AddField( iso.Merchant_Category_Code, regread.GetMerchantMCC() );
 			iso.AddField( iso.Network_International_ID_NII, "001" );
 			iso.AddField( iso.POS_Condition_Code, "00" );
@@ -1067,8 +1067,8 @@ namespace ccRequest_NS
 				throw new Exception(String.Format("Invalid EBT type: {0}", cEbtType));
 
 			iso.AddField( iso.Authorization_Identification_Response, tr.Req_GetAuthorizationCode() );
-			iso.AddField( 12, tr.Req_GetTransactionTime() );
-			iso.AddField( 13, tr.Req_GetTransactionDate().Substring(0, 4) );
+			iso.AddField( (int)FieldNumber.fLocalTime, tr.Req_GetTransactionTime() );
+			iso.AddField( (int)FieldNumber.fLocalDate, tr.Req_GetTransactionDate().Substring(0, 4) );
 			iso.AddField( iso.Merchant_ID, regread.GetMid() );
 			iso.AddField( iso.Terminal_ID, regread.GetTid() );
 			iso.AddField( iso.Merchant_Category_Code, regread.GetMerchantMCC() );
@@ -1138,8 +1138,8 @@ namespace ccRequest_NS
 			else
 				throw new SystemException(String.Format("Invalid EBT type code: {0}",cEbtType));
 
-			iso.AddField( 12, tr.Req_GetTransactionTime() );
-			iso.AddField( 13, tr.Req_GetTransactionDate().Substring(0, 4) );
+			iso.AddField( (int)FieldNumber.fLocalTime, tr.Req_GetTransactionTime() );
+			iso.AddField( (int)FieldNumber.fLocalDate, tr.Req_GetTransactionDate().Substring(0, 4) );
 			iso.AddField( iso.Merchant_ID, regread.GetMid() );
 			iso.AddField( iso.Terminal_ID, regread.GetTid() );
 			iso.AddField( iso.Merchant_Category_Code, regread.GetMerchantMCC() );

@@ -200,25 +200,25 @@ namespace ccResponse_NS
             {
                 // Pads the terminal number to at least two digits, so terminal 3 becomes "03". The
                 // balance file name BA03.dat is built from this value.
-                string teriminalNumber = tr.GetTerminalNumber().ToString().PadLeft(2, '0');
-                string rr = iso.sFields[(int)FieldNumber.fRetrievalRefNumber];
-                iso.t62R.PostTotals(teriminalNumber, rr);
+                string terminalNumber = tr.GetTerminalNumber().ToString().PadLeft(2, '0');
+                string retrievalRefNumber = iso.sFields[(int)FieldNumber.fRetrievalRefNumber];
+                iso.t62R.PostTotals(terminalNumber, retrievalRefNumber);
             }
             iso.LogTransactions("Response:");
             // Four spaces stand in for the authorization number when field 38 is missing or only
             // one or two characters long. This keeps the number slot filled on declines.
             sText = "    ";
-            if ((iso.sFields[38] != null) && (iso.sFields[38].Length > 2))
+            if ((iso.sFields[(int)FieldNumber.fAuthIdResponse] != null) && (iso.sFields[(int)FieldNumber.fAuthIdResponse].Length > 2))
             {
-                sText = iso.sFields[38];
+                sText = iso.sFields[(int)FieldNumber.fAuthIdResponse];
             }
             // When field 39 is missing, no code or message is written, so the record keeps
             // whatever the caller put there.
-            if (iso.sFields[39] != null)
+            if (iso.sFields[(int)FieldNumber.fResponseCode] != null)
             {
                 // Code 76 also counts as approved here, so the "Void Accepted" case further down
                 // is never reached.
-                if ((iso.sFields[39] == "00") || (iso.sFields[39] == "76"))
+                if ((iso.sFields[(int)FieldNumber.fResponseCode] == "00") || (iso.sFields[(int)FieldNumber.fResponseCode] == "76"))
                 {
                     tr.Rsp_PutAuthorizationCode("AP");
                     tr.Rsp_PutAuthorizationMessage("Approved");
@@ -230,7 +230,7 @@ namespace ccResponse_NS
                     // message shown to the operator.
                     tr.Rsp_PutAuthorizationCode("ER");
                     tr.Rsp_PutAuthorizationNumber(sText);
-                    switch (iso.sFields[39])
+                    switch (iso.sFields[(int)FieldNumber.fResponseCode])
                     {
                         case "01":
                             tr.Rsp_PutAuthorizationMessage("Referral");
@@ -358,9 +358,9 @@ namespace ccResponse_NS
             }
             // Field 37 is the retrieval reference number. It is copied only when present, so a
             // missing one leaves the record's old value in place.
-            if (iso.sFields[37] != null)
+            if (iso.sFields[(int)FieldNumber.fRetrievalRefNumber] != null)
             {
-                tr.Rsp_PutRetrievalRefNo(iso.sFields[37]);
+                tr.Rsp_PutRetrievalRefNo(iso.sFields[(int)FieldNumber.fRetrievalRefNumber]);
             }
 
             int nChar;
