@@ -605,7 +605,6 @@ namespace HeartlandCreditApplication1
                         // with no separator.
                         t.Block1.PinBlock = tr.Req_GetPinPadBlock() + tr.Req_GetPinPadKsn();
                         t.Block1.Amt = tr.Req_GetDecimalAmount();
-                        t.Block1.Amt = tr.Req_GetDecimalAmount();
                         String temp = tr.Req_GetTrack2();
                         temp = ";" + temp;
                         temp += "?";

@@ -13,8 +13,7 @@ namespace RegRead
 
 	
 
-			RegistryKey HKLM = Registry.LocalMachine;
-			RegistryKey hklm = HKLM;
+			RegistryKey hklm = Registry.LocalMachine;
 			RegistryKey sftKey;
 			RegistryKey sierra;
 			RegistryKey posKeys;
