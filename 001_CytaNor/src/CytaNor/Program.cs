@@ -40,7 +40,7 @@ namespace CytaNor
             log.Append("\n--- Credit Card Client Test ---\n");
 
             /*--- Create instances ---*/
-            byte[] terminalRecord = new byte[256];
+            byte[] terminalRecord = new byte[CTerminalRec.RecordLength];
             CTerminalRec regiTerminalRec = new CTerminalRec(terminalRecord);
             CTerminalRec toRegister = new CTerminalRec();
 
@@ -525,7 +525,7 @@ namespace CytaNor
         {
             string fileName = sInputFile;
 
-            byte[] record = new byte[256];
+            byte[] record = new byte[CTerminalRec.RecordLength];
             int bytesRead;
 
             if (File.Exists(fileName))
@@ -557,9 +557,9 @@ namespace CytaNor
                     else
                     {
 
-                        record = br.ReadBytes(256);
+                        record = br.ReadBytes(CTerminalRec.RecordLength);
                         bytesRead = record.Length;
-                        if (bytesRead != 256)
+                        if (bytesRead != CTerminalRec.RecordLength)
                         {
                             return null;
                         }
@@ -608,7 +608,7 @@ namespace CytaNor
             {
                 try
                 {
-                    tBinWriter.Write(rec, 0, 256);
+                    tBinWriter.Write(rec, 0, CTerminalRec.RecordLength);
                 }
                 catch (IOException e)
                 {

@@ -44,7 +44,7 @@ namespace HeartlandCreditApplication1
             cReport = '\n';
             nTxID = 0;
             log = new HLog();
-            byte[] TerminalRecordReq = new byte[256];
+            byte[] TerminalRecordReq = new byte[CTerminalRec.RecordLength];
             if (args.Length >= 2)  //arg 1 = input file arg 2 = output file
             {
                 sInputFile = args[0];
@@ -174,7 +174,7 @@ namespace HeartlandCreditApplication1
         {
             String filename = sInputFile;
             int n;
-            byte[] result = new byte[256];
+            byte[] result = new byte[CTerminalRec.RecordLength];
             if (File.Exists(filename))
             {
                 FileStream f;
@@ -196,7 +196,7 @@ namespace HeartlandCreditApplication1
                     // returned.
                     if (r.PeekChar() != -1)  //not end of file
                     {
-                        result = r.ReadBytes(256);
+                        result = r.ReadBytes(CTerminalRec.RecordLength);
 
                         n = result.Length;
                         if (n < 1)
@@ -232,7 +232,7 @@ namespace HeartlandCreditApplication1
             {
                 try
                 {
-                    b.Write(rec, 0, 256);
+                    b.Write(rec, 0, CTerminalRec.RecordLength);
                 }
                 catch (IOException e)
                 {

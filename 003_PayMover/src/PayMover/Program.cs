@@ -38,7 +38,7 @@ namespace PayMover
             byte[] rec = new byte[16];                   //For pin information
             // In built-in mode this buffer is never filled from a file and is handed to
             // CTerminalRec as allocated.
-            byte[] tr1 = new byte[256];                  //the buffer that contains the request information
+            byte[] requestRecord = new byte[CTerminalRec.RecordLength];  //the buffer that contains the request information
 
             RegRead.CRegRead RegistryReader = new RegRead.CRegRead();
             CreditCardRequest CCReq = new CreditCardRequest();
@@ -92,7 +92,7 @@ namespace PayMover
             {
                 //it is more safe to check return value from Req_GetTerminalRecord(), because
                 //this value can be null and it should not crash the terminal's app
-                if ((tr1 = Req_GetTerminalRecord()) == null)
+                if ((requestRecord = Req_GetTerminalRecord()) == null)
                 {
                     log.Append("No Input File");
                     return; // failure
@@ -101,7 +101,7 @@ namespace PayMover
             
             // Built even in built-in mode, where no field of it is read because authtype is
             // already set.
-            TerminalRecord.CTerminalRec TerminalRec = new TerminalRecord.CTerminalRec(tr1);
+            TerminalRecord.CTerminalRec TerminalRec = new TerminalRecord.CTerminalRec(requestRecord);
             TerminalRecord.CTerminalRec ResponseRec = new TerminalRecord.CTerminalRec();
 
             try
@@ -719,7 +719,7 @@ namespace PayMover
         public static byte[] Req_GetTerminalRecord () 
 		{
 			String lp_file_name;             //The name of the input file
-			byte[] bf1 = new byte[256];
+			byte[] record = new byte[CTerminalRec.RecordLength];
 
 			lp_file_name = sInputFile;
 	
@@ -735,37 +735,37 @@ namespace PayMover
 				catch(UnauthorizedAccessException ue)
 				{
 					log.Append("File Exception: " + ue);
-					return (bf1);
+					return (record);
 				}
 				
-				BinaryReader rs = new BinaryReader(infile);
+				BinaryReader reader = new BinaryReader(infile);
 				try
 				{
 					// PeekChar returning -1 means the file is empty, so the zeroed buffer is
 					// returned unchanged.
-					if (rs.PeekChar()!= -1)
+					if (reader.PeekChar()!= -1)
 					{
 						// A file shorter than 256 bytes yields a shorter array. Later field reads
 						// then depend on how CTerminalRec handles short buffers.
-						bf1 = rs.ReadBytes(256);
-						int len = bf1.Length;
+						record = reader.ReadBytes(CTerminalRec.RecordLength);
+						int len = record.Length;
 						if(len < 1)
 						{
 							return null;
 						}
 					}
 					
-					return (bf1);
+					return (record);
 				}
 				catch(EndOfStreamException)
 				{
-					return (bf1);
+					return (record);
 
 				}
 				finally
 				{
 					// Closing the reader also closes the FileStream opened above.
-					rs.Close();
+					reader.Close();
 				}
 			}
 
@@ -783,13 +783,13 @@ namespace PayMover
 	
 			lp_file_name = sOutputFile;
 
-            using (BinaryWriter rs = new BinaryWriter(File.Open(lp_file_name, FileMode.Create)))
+            using (BinaryWriter writer = new BinaryWriter(File.Open(lp_file_name, FileMode.Create)))
 			{
 				try
 				{
 					// The record is always written as exactly 256 bytes, matching the request
 					// size.
-					rs.Write(rec,0,256);
+					writer.Write(rec,0,CTerminalRec.RecordLength);
 				}
 				catch (IOException e)
 				{
@@ -799,7 +799,7 @@ namespace PayMover
 				}
 				finally
 				{
-					rs.Close();
+					writer.Close();
 				}
 			}
     }

@@ -29,7 +29,7 @@ namespace USAePay
             char batch_type = '\0';
             // Preset to 256 zero bytes so batch mode, which reads no file, still has a record to
             // build the request from.
-            byte[] input_rec = new byte[256];
+            byte[] input_rec = new byte[TerminalRecord.CTerminalRec.RecordLength];
 
             RegRead.CRegRead reg = new RegRead.CRegRead();
             reg.RegRead();
@@ -651,7 +651,7 @@ namespace USAePay
             // or one refused for access reasons, yields the zero-filled 256-byte buffer instead. A
             // file shorter than 256 bytes gives a shorter array, and bytes past 256 are ignored.
             string inputFile = sInputFile;
-            byte[] rec = new byte[256];
+            byte[] rec = new byte[TerminalRecord.CTerminalRec.RecordLength];
             int byteCount;
 
             if (File.Exists(inputFile))
@@ -672,7 +672,7 @@ namespace USAePay
                     // PeekChar returns -1 at end of stream, so an empty file skips the read.
                     if (stream.PeekChar() != -1)
                     {
-                        rec = stream.ReadBytes(256);
+                        rec = stream.ReadBytes(TerminalRecord.CTerminalRec.RecordLength);
                         if ((byteCount = rec.Length) < 1)
                         {
                             return null;
@@ -707,7 +707,7 @@ namespace USAePay
             {
                 try
                 {
-                    stream.Write(rec, 0, 256);
+                    stream.Write(rec, 0, TerminalRecord.CTerminalRec.RecordLength);
                 }
                 catch (IOException e)
                 {
