@@ -277,9 +277,9 @@ namespace HeartlandCreditApplication1
         /// </summary>
         private static PosRequest GetReq()
         {
-            PosRequest request10 = new PosRequest();
+            PosRequest posRequest = new PosRequest();
             PosRequestVer10 request = new PosRequestVer10();
-            request10.Item = request;
+            posRequest.Item = request;
             if (bReport)
             {
                 // Report mode builds tr empty, so the report letter and transaction ID are written
@@ -756,7 +756,7 @@ namespace HeartlandCreditApplication1
                 // An unrecognised type letter leaves request.Transaction null.
                 default: break;
             }
-            return request10;  // return the request object
+            return posRequest;  // return the request object
         }
 
         /// <summary>
